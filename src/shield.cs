@@ -26,7 +26,7 @@ class Program
         {
             // Any exception that escapes startup or the app lifetime is written to
             // shield-error.txt on the desktop, replacing any earlier file; the process then exits.
-            File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "shield-error.txt"), ex.ToString());
+            File.WriteAllText(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "shield-error.txt"), ex.ToString());
         }
     }
     static AppBuilder BuildAvaloniaApp()
