@@ -42,9 +42,9 @@ public class ShieldTests
         return (window, status);
     }
 
-    static void Pump(Func<bool> done, double seconds = 10)
+    static void Pump(Func<bool> done)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        var deadline = DateTime.UtcNow.AddSeconds(10);
         do { Dispatcher.UIThread.RunJobs(); Thread.Sleep(20); } while (!done() && DateTime.UtcNow < deadline);
     }
 
