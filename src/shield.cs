@@ -212,7 +212,7 @@ class MainWindow : Window
 
     static string Run(string exe, string args)
     {
-        var p = new Process { StartInfo = new ProcessStartInfo(exe, args)
+        using var p = new Process { StartInfo = new ProcessStartInfo(exe, args)
             { CreateNoWindow=true, UseShellExecute=false, RedirectStandardOutput=true } };
         p.Start();
         // Output is read to the end before waiting, so a full stdout pipe cannot block the child
