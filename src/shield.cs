@@ -127,7 +127,7 @@ class MainWindow : Window
         foreach (var app in new[]{"Telegram","WhatsApp","Instagram","YouTube","Discord"})
         {
             appsWrap.Children.Add(new Border {
-                Background=new SolidColorBrush(Color.Parse("#111111")),
+                Background=CARD,
                 CornerRadius=new CornerRadius(12),
                 Padding=new Thickness(12,5),
                 Margin=new Thickness(3),
