@@ -217,9 +217,9 @@ class MainWindow : Window
         p.Start();
         // Output is read to the end before waiting, so a full stdout pipe cannot block the child
         // while this side waits on it.
-        string o = p.StandardOutput.ReadToEnd();
+        string output = p.StandardOutput.ReadToEnd();
         // Waits at most 8 s; whatever was read is returned even if the process has not exited.
         p.WaitForExit(8000);
-        return o;
+        return output;
     }
 }
